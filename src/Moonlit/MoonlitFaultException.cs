@@ -1,0 +1,12 @@
+using System;
+
+namespace Moonlit
+{
+    public class MoonlitFaultException : Exception
+    {
+        public MoonlitFaultException(string message)
+            : base(message)
+        {
+        }
+    }
+}
