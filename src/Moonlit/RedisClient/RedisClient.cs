@@ -70,12 +70,13 @@ namespace Moonlit.RedisClient
 
         public HashItem[] HMGet(string key, string[] fields)
         {
-            return GetDatabase().HashGetAll(key).Select(x => new HashItem(x.Name.ToString(), x.Value.ToString())).ToArray();
+            // One item per field asked for, in that order, with a null Value where the hash lacks it.
+            return GetDatabase().HashGet(key, fields.Select(x => (RedisValue)x).ToArray()).Select((x, idx) => new HashItem(fields[idx], x.HasValue ? x.ToString() : default(string))).ToArray();
         }
 
         public async Task<HashItem[]> HMGetAsync(string key, string[] fields)
         {
-            return (await GetDatabase().HashGetAllAsync(key)).Select(x => new HashItem(x.Name.ToString(), x.Value.ToString())).ToArray();
+            return (await GetDatabase().HashGetAsync(key, fields.Select(x => (RedisValue)x).ToArray())).Select((x, idx) => new HashItem(fields[idx], x.HasValue ? x.ToString() : default(string))).ToArray();
         }
 
         public HashItem[] HGetAll(string key)
