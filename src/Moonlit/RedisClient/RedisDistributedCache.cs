@@ -67,7 +67,7 @@ namespace Moonlit.RedisClient
 
         public void Set(string key, byte[] value, DistributedCacheEntryOptions options)
         {
-            this.SetAsync(key, value, options).Wait();
+            this.SetAsync(key, value, options).GetAwaiter().GetResult();
         }
 
         public async Task SetAsync(string key, byte[] value, DistributedCacheEntryOptions options, CancellationToken token = default(CancellationToken))
