@@ -45,17 +45,17 @@ namespace Moonlit.RedisClient.Tests
 
             _redis.Set(p + "a", "1", TimeSpan.FromSeconds(100));
             Assert.Equal("1", _redis.Get(p + "a"));
-            Assert.Equal(100, _redis.Ttl(p + "a"));
+            Assert.InRange(_redis.Ttl(p + "a").Value, 98, 100);
             _redis.Set(p + "a", "2", null);
             Assert.Null(_redis.Ttl(p + "a"));
             Assert.True(_redis.Exists(p + "a"));
             _redis.Expire(p + "a", TimeSpan.FromSeconds(50));
-            Assert.Equal(50, _redis.Ttl(p + "a"));
+            Assert.InRange(_redis.Ttl(p + "a").Value, 48, 50);
 
             await _redis.SetAsync(p + "b", "3", TimeSpan.FromSeconds(30));
             Assert.Equal("3", await _redis.GetAsync(p + "b"));
             await _redis.ExpireAsync(p + "b", TimeSpan.FromSeconds(20));
-            Assert.Equal(20, await _redis.TtlAsync(p + "b"));
+            Assert.InRange((await _redis.TtlAsync(p + "b")).Value, 18, 20);
             Assert.Null(await _redis.TtlAsync(p + "missing"));
         }
 

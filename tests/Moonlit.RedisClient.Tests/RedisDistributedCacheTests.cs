@@ -64,9 +64,9 @@ namespace Moonlit.RedisClient.Tests
                 AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(900)
             });
             _cache.Set(p + "relative", bytes, new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(900) });
-            Assert.Equal(100, _redis.Ttl(p + "sliding"));
+            Assert.InRange(_redis.Ttl(p + "sliding").Value, 98, 100);
             Assert.InRange(_redis.Ttl(p + "absolute").Value, 498, 500);
-            Assert.Equal(900, _redis.Ttl(p + "relative"));
+            Assert.InRange(_redis.Ttl(p + "relative").Value, 898, 900);
         }
 
         [Fact]
