@@ -99,7 +99,7 @@ namespace Moonlit.RedisClient.Tests
             Assert.Equal(new[] { "c", "missing", "a" }, some.Select(x => x.Field));
             Assert.Equal(new[] { "3", null, "1" }, some.Select(x => x.Value));
             var someAsync = await _redis.HMGetAsync(key, new[] { "b" });
-            Assert.Equal("b=2", string.Join(",", someAsync.Select(x => $"{x.Field}={x.Value}")));
+            Assert.Equal("b=2", Join(someAsync));
 
             var all = "a=1,b=2,c=3,d=4,n=8";
             Assert.Equal(all, Join(_redis.HGetAll(key)));
