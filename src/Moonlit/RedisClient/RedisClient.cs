@@ -128,10 +128,7 @@ namespace Moonlit.RedisClient
                 // second time.
                 GC.SuppressFinalize(this);
             }
-            if (Multiplexer.IsConnected)
-            {
-                Multiplexer.Dispose();
-            }
+            Multiplexer.Dispose();
         }
 
         IDatabase GetDatabase()

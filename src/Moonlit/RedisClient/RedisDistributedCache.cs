@@ -84,22 +84,18 @@ namespace Moonlit.RedisClient
             TimeSpan? expired = GetExpirion(options);
 
             var database = GetDatabase();
-            // Value and expiry are two separate commands. Between them the key exists with no TTL,
-            // and it keeps none if the second command fails.
-            await database.StringSetAsync(key, Convert.ToBase64String(value)).AnyContext();
-            if (expired != null)
-            {
-                await database.KeyExpireAsync(key, expired);
-            }
+            // Value and expiry go in one command, so the key never exists without its TTL.
+            await database.StringSetAsync(key, Convert.ToBase64String(value), expired).AnyContext();
         }
 
         private TimeSpan? GetExpirion(DistributedCacheEntryOptions options)
         {
-            // Sliding expiration wins over both absolute settings and is applied once as a fixed
-            // TTL at write time.
+            // Sliding expiration wins over both absolute settings unless they end sooner, and is
+            // applied once as a fixed TTL at write time.
             if (options.SlidingExpiration != null)
             {
-                return options.SlidingExpiration.Value;
+                var absolute = GetExpirion(new DistributedCacheEntryOptions { AbsoluteExpiration = options.AbsoluteExpiration, AbsoluteExpirationRelativeToNow = options.AbsoluteExpirationRelativeToNow });
+                return absolute < options.SlidingExpiration ? absolute : options.SlidingExpiration;
             }
             else if (options.AbsoluteExpiration != null)
             {
