@@ -81,20 +81,17 @@ namespace Moonlit.RedisClient
                 throw new ArgumentNullException(nameof(value));
             }
 
-            TimeSpan? expired = GetExpirion(options);
-
-            var database = GetDatabase();
             // Value and expiry go in one command, so the key never exists without its TTL.
-            await database.StringSetAsync(key, Convert.ToBase64String(value), expired).AnyContext();
+            await GetDatabase().StringSetAsync(key, Convert.ToBase64String(value), GetExpiration(options)).AnyContext();
         }
 
-        private TimeSpan? GetExpirion(DistributedCacheEntryOptions options)
+        private TimeSpan? GetExpiration(DistributedCacheEntryOptions options)
         {
             // Sliding expiration wins over both absolute settings unless they end sooner, and is
             // applied once as a fixed TTL at write time.
             if (options.SlidingExpiration != null)
             {
-                var absolute = GetExpirion(new DistributedCacheEntryOptions { AbsoluteExpiration = options.AbsoluteExpiration, AbsoluteExpirationRelativeToNow = options.AbsoluteExpirationRelativeToNow });
+                var absolute = GetExpiration(new DistributedCacheEntryOptions { AbsoluteExpiration = options.AbsoluteExpiration, AbsoluteExpirationRelativeToNow = options.AbsoluteExpirationRelativeToNow });
                 return absolute < options.SlidingExpiration ? absolute : options.SlidingExpiration;
             }
             else if (options.AbsoluteExpiration != null)
