@@ -15,7 +15,7 @@ namespace Moonlit.RedisClient
     /// </summary>
     internal class RedisDistributedCache : IDistributedCache, IDisposable
     {
-        private ConnectionMultiplexer _redisClient;
+        private ConnectionMultiplexer _multiplexer;
 
         public RedisDistributedCache(IOptionsMonitor<RedisDistributedCacheOption> options, ILogger<RedisDistributedCache> logger)
         {
@@ -25,7 +25,7 @@ namespace Moonlit.RedisClient
             {
                 throw new MoonlitFaultException("RedisDistributedCache 连接字符串不能为空");
             }
-            _redisClient = ConnectionMultiplexer.Connect(options.CurrentValue.ConnectionString);
+            _multiplexer = ConnectionMultiplexer.Connect(options.CurrentValue.ConnectionString);
         }
 
         public async Task<byte[]> GetAsync(string key, CancellationToken token = default(CancellationToken))
@@ -51,7 +51,7 @@ namespace Moonlit.RedisClient
         }
         IDatabase GetDatabase()
         {
-            return _redisClient.GetDatabase();
+            return _multiplexer.GetDatabase();
         }
 
         public void Remove(string key)
@@ -122,7 +122,7 @@ namespace Moonlit.RedisClient
 
         public void Dispose()
         {
-            _redisClient?.Dispose();
+            _multiplexer?.Dispose();
         }
     }
     public class RedisDistributedCacheOption
