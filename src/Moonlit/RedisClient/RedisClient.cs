@@ -196,9 +196,9 @@ namespace Moonlit.RedisClient
 
         public IEnumerable<string> MGet(IEnumerable<string> cacheKeys)
         {
-            var cacheKeys1 = cacheKeys.Select(cacheKey => (RedisKey)cacheKey).ToArray();
+            var redisKeys = cacheKeys.Select(cacheKey => (RedisKey)cacheKey).ToArray();
             // Results line up with the input keys, and a missing key gives null at its position.
-            return GetDatabase().StringGet(cacheKeys1).Select(x => x.HasValue ? x.ToString() : default(string)).ToArray();
+            return GetDatabase().StringGet(redisKeys).Select(x => x.HasValue ? x.ToString() : default(string)).ToArray();
         }
         ConnectionMultiplexer Multiplexer { get; }
 
