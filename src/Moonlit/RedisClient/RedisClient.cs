@@ -206,14 +206,14 @@ namespace Moonlit.RedisClient
         public string Get(string cacheKey)
         {
             // A missing key gives null.
-            return (string)GetDatabase().StringGet(cacheKey);
+            return GetDatabase().StringGet(cacheKey);
         }
 
         public void Set(string cacheKey, string target, TimeSpan? expiry)
         {
             // A null expiry stores the value with no TTL. Overwriting also clears any TTL the key
             // had before.
-            GetDatabase().StringSet(cacheKey, (RedisValue)target, expiry);
+            GetDatabase().StringSet(cacheKey, target, expiry);
         }
 
         public void Expire(string cacheKey, TimeSpan ts)
@@ -380,7 +380,7 @@ namespace Moonlit.RedisClient
 
         public async Task<string> GetAsync(string cacheKey)
         {
-            return (string)await GetDatabase().StringGetAsync(cacheKey);
+            return await GetDatabase().StringGetAsync(cacheKey);
         }
 
         public async Task<int?> TtlAsync(string cacheKey)
@@ -407,7 +407,7 @@ namespace Moonlit.RedisClient
 
         public async Task SetAsync(string cacheKey, string target, TimeSpan? expiry)
         {
-            await GetDatabase().StringSetAsync(cacheKey, (RedisValue)target, expiry);
+            await GetDatabase().StringSetAsync(cacheKey, target, expiry);
         }
 
         public async Task ExpireAsync(string cacheKey, TimeSpan ts)
